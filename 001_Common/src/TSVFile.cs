@@ -435,7 +435,7 @@ namespace Common
         /// Sorts by cols in priority order. Note that the caller's list is reversed in place and
         /// stays reversed afterwards.
         /// </summary>
-        public void Sort(List<int> cols, bool uniq)
+        public void Sort(List<int> cols, bool uniq = false)
         {
             CheckColumns(cols);
             // OrderBy is a stable sort. Sorting by the least significant column first and the most

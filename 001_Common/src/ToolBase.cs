@@ -147,7 +147,7 @@ namespace Common
       /// The boolean checks are kept as the lowercase strings "true" or "false" in data, and Parse
       /// compares against those exact strings.
       /// </summary>
-      public void AddInfile(string name, string desc, bool check_readable, bool optional, string default_value)
+      public void AddInfile(string name, string desc, bool check_readable = true, bool optional = false, string default_value = "")
       {
          var parameter = new Parameter(Parameter.Type.INFILE, name, desc, optional, default_value);
          parameter.data.Add("check_readable", check_readable.ToString().ToLower());
@@ -163,7 +163,7 @@ namespace Common
          Add(parameter);
       }
 
-      public void AddOutfile(string name, string desc, bool check_writable, bool optional, string default_value)
+      public void AddOutfile(string name, string desc, bool check_writable = true, bool optional = false, string default_value = "")
       {
          var parameter = new Parameter(Parameter.Type.OUTFILE, name, desc, optional, default_value);
          parameter.data.Add("check_writable", check_writable.ToString().ToLower());
@@ -171,7 +171,7 @@ namespace Common
          Add(parameter);
       }
 
-      public void AddString(string name, string desc, bool optional, string default_value)
+      public void AddString(string name, string desc, bool optional = false, string default_value = "")
       {
          var parameter = new Parameter(Parameter.Type.STRING, name, desc, optional, default_value);
          Add(parameter);
