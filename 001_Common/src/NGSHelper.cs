@@ -9,15 +9,15 @@ namespace Common
 	static public class NGSHelper
 	{
 		/// <summary>
-		/// The regions are written to a temp BED file for samtools mpileup. The -d and -L values
-		/// lift the depth caps. Output lines with fewer than 5 tabs, such as a trailing empty line,
+		/// The regions are written to a temp BED file for samtools mpileup. The -d value lifts the
+		/// depth cap. Output lines with fewer than 5 tabs, such as a trailing empty line,
 		/// are dropped.
 		/// </summary>
 		static internal List<string> GetPileupStrings(string bam_file, BEDFile regions, bool include_singleton_pairs, int min_mapping_quality, int min_base_quality)
 		{
 			var bed_file = FileIOHelper.TempFile(".bed");
 			regions.Store(bed_file);
-			var pileup_command = String.Format("mpileup -f \"" + NGSHelper.GetSAMtoolsGenome() + "\" -l \"{0}\" -q={1} -Q={2} -E -d9999999 -L9999999 \"{3}\"", bed_file, min_mapping_quality, min_base_quality, bam_file);
+			var pileup_command = String.Format("mpileup -f \"" + NGSHelper.GetSAMtoolsGenome() + "\" -l \"{0}\" -q {1} -Q {2} -E -d9999999 \"{3}\"", bed_file, min_mapping_quality, min_base_quality, bam_file);
 			if (include_singleton_pairs)
 			{
 				pileup_command += " -A";
@@ -169,8 +169,7 @@ namespace Common
 		}
 
 		/// <summary>
-		/// Reads the embedded SNP BED resource. The chr filter is a plain prefix match, so "chr1"
-		/// also matches "chr10".
+		/// Reads the embedded SNP BED resource, all lines or those of one chromosome.
 		/// </summary>
 		public static List<List<string>> GetSNPs(string chr = "")
 		{
@@ -185,7 +184,7 @@ namespace Common
 					while (!reader.EndOfStream)
 					{
 						string line = reader.ReadLine();
-						if (chr == "" || line.StartsWith(chr))
+						if (chr == "" || line.StartsWith(chr + "\t"))
 						{
 							snps.Add(new List<string>(line.Split(new char[] { '\t' })));
 						}
@@ -231,7 +230,7 @@ namespace Common
 			List<NGSHelper.Pileup> depths = new List<NGSHelper.Pileup>();
 			var bed_file = FileIOHelper.TempFile(".bed");
 			regions.Store(bed_file);
-			var depth_command = String.Format("depth -b \"{0}\" -Q={1} -q={2} \"{3}\"", bed_file, min_mapping_quality, min_base_quality, bam_file);
+			var depth_command = String.Format("depth -b \"{0}\" -Q {1} -q {2} \"{3}\"", bed_file, min_mapping_quality, min_base_quality, bam_file);
 			string stdout_result = "";
 			string stderr_result = "";
 			FileIOHelper.Execute(NGSHelper.GetSAMtools(), depth_command, ref stdout_result, ref stderr_result, false);
