@@ -283,7 +283,7 @@ namespace Common
 				
 				// The check runs after the line is read, so the line that starts at pos.Item2 or
 				// crosses it is still examined.
-				if(stream.Position >= pos.Item2)
+				if(stream.Position > pos.Item2)
 					break;
 			}
 			if(MeasureTime)

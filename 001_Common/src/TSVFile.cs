@@ -444,11 +444,11 @@ namespace Common
             cols.Reverse(); // sort after last column first - to ensure primary sorting
             foreach (int col in cols)
             {
-                // IsNumeric accepts "n/a" and floats, but Convert.ToInt32 on such values throws a
-                // FormatException.
+                // IsNumeric accepts "n/a" and floats: they sort by value, "n/a" as NaN, which sorts
+                // first.
                 if (IsNumeric(col))
                 {
-                    Data = new List<List<string>>(Data.OrderBy(row => Convert.ToInt32(row[col])));
+                    Data = new List<List<string>>(Data.OrderBy(row => row[col] == "n/a" ? double.NaN : Convert.ToDouble(row[col])));
                 }
                 else
                 {
