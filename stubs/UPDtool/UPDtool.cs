@@ -33,7 +33,6 @@ namespace TSVtools
 			List<string> chrs = new List<string>();
 			List<int> markers = new List<int>();
 			List<int> errors = new List<int>();
-			int total = 0;
 			foreach (List<string> row in input.Data)
 			{
 				if (chrs.Count == 0 || chrs[chrs.Count - 1] != row[0])
@@ -48,7 +47,6 @@ namespace TSVtools
 					&& !(f.Contains(c[0]) && m.Contains(c[1])) && !(f.Contains(c[1]) && m.Contains(c[0])))
 				{
 					errors[chrs.Count - 1]++;
-					total++;
 				}
 			}
 
@@ -57,7 +55,7 @@ namespace TSVtools
 			output.AddColumn("markers", markers.ConvertAll(x => x.ToString()));
 			output.AddColumn("mendelian_errors", errors.ConvertAll(x => x.ToString()));
 			output.Store(parsed["out"]);
-			Console.WriteLine("UPDtool: " + input.RowCount() + " markers on " + chrs.Count + " chromosomes, " + total + " mendelian errors");
+			Console.WriteLine("UPDtool: " + input.RowCount() + " markers on " + chrs.Count + " chromosomes, " + errors.Sum() + " mendelian errors");
 		}
 
 		public static int Main(string[] args)
