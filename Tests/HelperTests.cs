@@ -33,6 +33,9 @@ namespace Tests
 			Assert.Equal("err\n", stderr);
 			var e = Assert.Throws<Exception>(() => FileIOHelper.Execute("sh", "-c \"echo failed >&2; exit 3\""));
 			Assert.Contains("exit code = 3: failed", e.Message);
+			var run = System.Threading.Tasks.Task.Run(() => FileIOHelper.Execute("sh", "-c \"printf %0100000d 0 >&2; echo out\"", ref stdout, ref stderr));
+			Assert.True(run.Wait(10000));
+			Assert.Equal(100000, stderr.Length);
 
 			string folder = ToolTests.TempFolder();
 			File.WriteAllText(folder + "/s.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"n\" type=\"xs:int\"/></xs:schema>");

@@ -82,6 +82,7 @@ namespace Tests
 			NGSHelper.View view = NGSHelper.ExtractView("r1\t0\tchr1\t100\t60\t4M2D8M\t=\t300\t200\tGGTATCACACAG\tIIIIII+IIIII");
 			Assert.Equal("TA--TCA", view.GetGenotype("chr1", 102, 108));
 			Assert.Equal(10, view.GetQuality("chr1", 108));
+			Assert.Null(view.GetQuality("chr1", 104));
 			Assert.True(view.Overlap("chr1", 100) && view.Overlap("chr1", 113));
 			Assert.False(view.Overlap("chr1", 99) || view.Overlap("chr1", 114) || view.Overlap("chr2", 100));
 			Assert.Equal(3, view.CountRepeats("CA", "chr1", 107, 112));

@@ -52,7 +52,7 @@ namespace Tests
 		{
 			string file = ToolTests.TempFolder() + "/db.tsv";
 			string content = "#chr\tstart\tend\n";
-			for (int i = 1; i <= 8; ++i) content += "chr1\t" + (10 * i) + "\t" + (10 * i + 5) + "\n";
+			for (int i = 1; i <= 8; ++i) content += "chr1\t" + (10 * i) + "\t" + (10 * i + (i == 3 ? 50 : 5)) + "\n";
 			for (int i = 1; i <= 4; ++i) content += "chr2\t" + i + "\t" + i + "\n";
 			File.WriteAllText(file, content);
 
@@ -61,8 +61,9 @@ namespace Tests
 			var index = new ChrIndex();
 			index.Load(file);
 			Assert.Equal(new[] { "chr1\t20\t25" }, index.FindLines("chr1", 22, 24));
-			Assert.Equal(new[] { "chr1\t30\t35", "chr1\t40\t45", "chr1\t50\t55", "chr1\t60\t65" }, index.FindLines("1", 35, 62));
+			Assert.Equal(new[] { "chr1\t30\t80", "chr1\t40\t45", "chr1\t50\t55", "chr1\t60\t65" }, index.FindLines("1", 35, 62));
 			Assert.Equal(new[] { "chr2\t3\t3", "chr2\t4\t4" }, index.FindLines("chr2", 3, 9));
+			new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 
 			File.AppendAllText(file, "chr2\t5\t5\n");
 			Assert.False(ChrIndex.IsUpToDate(file));

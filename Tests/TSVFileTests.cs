@@ -30,6 +30,8 @@ namespace Tests
 			string file = ToolTests.TempFolder() + "/stored.tsv";
 			tsv.Store(file);
 			Assert.Equal("#id\tname\n1\tx\n2\t<y>\n", File.ReadAllText(file));
+			using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read)) tsv.Load(file);
+			Assert.Equal("1,x;2,<y>", Rows(tsv));
 
 			tsv.StoreHTML(file, "Names");
 			string html = File.ReadAllText(file);
@@ -106,6 +108,9 @@ namespace Tests
 			Assert.Equal("abc,1;bcd,2.5", Rows(tsv));
 			tsv.Filter(1, TSVFile.FloatFilterOperation.GREATER, 1);
 			Assert.Equal("bcd,2.5", Rows(tsv));
+			TSVFile merged = Table("#n\n1\nn/a\n5\n");
+			merged.Filter(0, TSVFile.FloatFilterOperation.GREATER, 2);
+			Assert.Equal("n/a;5", Rows(merged));
 
 			tsv.AddColumn("x", new List<string> { "7" });
 			Assert.Equal(new[] { "7" }, tsv.GetColumn(2));

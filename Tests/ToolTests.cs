@@ -34,7 +34,7 @@ namespace Tests
 			ToolTest.Execute("TSVplot", "-in " + tsv + " -out " + png + " -cols 2,%b -xcol %pos -title Plot");
 			ToolTest.FileNotEmpty(png);
 			using (var image = new Bitmap(png)) Assert.Equal(new Size(1000, 800), image.Size);
-			ToolTest.Execute("TSVplot", "-in " + tsv + " -out " + png + " -cols 2 -width 300 -height 200");
+			ToolTest.Execute("TSVplot", "-in " + tsv + " -out " + png + " -cols 2 -width 300 -height 200 -ymin -1 -ymax 5");
 			using (var image = new Bitmap(png)) Assert.Equal(new Size(300, 200), image.Size);
 
 			File.WriteAllText(tsv, "#pos\ta\n1\t2\n2\tx\n");

@@ -31,7 +31,7 @@ namespace Common
 			}
 			else
 			{
-				stream = new FileStream(filename, FileMode.Open);
+				stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
 			}
 
 			int line_count = 0;

@@ -26,28 +26,30 @@ namespace Common
 				return false;
 
 			FileInfo db_info = new FileInfo(filename);
-			FileStream stream = new FileStream(filename+".cidx", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			
-			string line;
-			while((line = ReadLine(stream)) != null)
+			using (FileStream stream = new FileStream(filename+".cidx", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				if(line == "")
-					continue;
-				// Metadata lines come before the data, so reading stops at the first data line.
-				if(line[0] != '#')
-					break;
+			
+				string line;
+				while((line = ReadLine(stream)) != null)
+				{
+					if(line == "")
+						continue;
+					// Metadata lines come before the data, so reading stops at the first data line.
+					if(line[0] != '#')
+						break;
 
-				if(line.StartsWith("#META\tdb_size\t"))
-				{
-					string int_db_size = line.Split('\t').ElementAt(2);
-					if(int_db_size != db_info.Length.ToString())
-						return false;
-				}
-				if(line.StartsWith("#META\tdb_last_mod\t"))
-				{
-					string int_db_last_mod = line.Split('\t').ElementAt(2);
-					if(int_db_last_mod != db_info.LastWriteTime.ToString())
-						return false;
+					if(line.StartsWith("#META\tdb_size\t"))
+					{
+						string int_db_size = line.Split('\t').ElementAt(2);
+						if(int_db_size != db_info.Length.ToString())
+							return false;
+					}
+					if(line.StartsWith("#META\tdb_last_mod\t"))
+					{
+						string int_db_last_mod = line.Split('\t').ElementAt(2);
+						if(int_db_last_mod != db_info.LastWriteTime.ToString())
+							return false;
+					}
 				}
 			}
 
@@ -71,64 +73,65 @@ namespace Common
 			// separated and the rest of the line stays unsplit in the last piece.
 			int max_col = Math.Max(Math.Max(chr_col, start_col), end_col) + 2;
 
-			FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			
-			string line;
-			while((line = ReadLine(stream)) != null)
+			using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				if(line == "" || line[0] == comment)
-					continue;
-
-				string[] tok = line.Split("\t".ToCharArray(), max_col);
-				// A line needs at least the highest used column index plus one fields; fewer
-				// fields would make the indexing below fail.
-				if (tok.Length < max_col - 1) throw new Exception("Database '" + filename + "' has line with less than " + (max_col - 1) + " columns: " + line);
-				string chr = SanitizeChr(tok[chr_col]);
-				if(chr == "") throw new Exception("Database '" + filename + "' contains invalid chromosome '" + tok[chr_col] + "'");
-				int start = -1;
-				try { start = Convert.ToInt32(tok[start_col]); } catch { throw new Exception("Database '" + filename + "' contains invalid start position '" + tok[start_col] + "'"); }
-				int end = -1;
-				try { end = Convert.ToInt32(tok[end_col]); } catch { throw new Exception("Database '" + filename + "' contains invalid end position '" + tok[end_col] + "'"); }
-				int max = Math.Max(start, end);
-
-				if(chr != last_chr)
+			
+				string line;
+				while((line = ReadLine(stream)) != null)
 				{
-					// Each chromosome must form one contiguous block; seeing a key again means its
-					// rows were split by another chromosome.
-					if(PositionData.ContainsKey(chr)) throw new Exception("Database '" + filename + "' not sorted according to chromosome column. Chromosome '" + chr + "' found several times!");
-					last_start = -1;
-				}
-				// Rows must be sorted by start within each chromosome; the counter resets when the
-				// chromosome changes, so the first row of a new chromosome always passes.
-				if(last_start > start) throw new Exception("Database '" + filename + "' not sorted according to start position. Position '" + start + "' after position '" + last_start + "' on chromosome '" + chr + "'!");
-				if(start > end) throw new Exception("Database '" + filename + "' contains invalid chromosomal range. Start position '" + start + "' greater than end position'" + end + "' on chromosome '" + chr + "'!");
+					if(line == "" || line[0] == comment)
+						continue;
+
+					string[] tok = line.Split("\t".ToCharArray(), max_col);
+					// A line needs at least the highest used column index plus one fields; fewer
+					// fields would make the indexing below fail.
+					if (tok.Length < max_col - 1) throw new Exception("Database '" + filename + "' has line with less than " + (max_col - 1) + " columns: " + line);
+					string chr = SanitizeChr(tok[chr_col]);
+					if(chr == "") throw new Exception("Database '" + filename + "' contains invalid chromosome '" + tok[chr_col] + "'");
+					int start = -1;
+					try { start = Convert.ToInt32(tok[start_col]); } catch { throw new Exception("Database '" + filename + "' contains invalid start position '" + tok[start_col] + "'"); }
+					int end = -1;
+					try { end = Convert.ToInt32(tok[end_col]); } catch { throw new Exception("Database '" + filename + "' contains invalid end position '" + tok[end_col] + "'"); }
+
+					if(chr != last_chr)
+					{
+						// Each chromosome must form one contiguous block; seeing a key again means its
+						// rows were split by another chromosome.
+						if(PositionData.ContainsKey(chr)) throw new Exception("Database '" + filename + "' not sorted according to chromosome column. Chromosome '" + chr + "' found several times!");
+						last_start = -1;
+					}
+					// Rows must be sorted by start within each chromosome; the counter resets when the
+					// chromosome changes, so the first row of a new chromosome always passes.
+					if(last_start > start) throw new Exception("Database '" + filename + "' not sorted according to start position. Position '" + start + "' after position '" + last_start + "' on chromosome '" + chr + "'!");
+					if(start > end) throw new Exception("Database '" + filename + "' contains invalid chromosomal range. Start position '" + start + "' greater than end position'" + end + "' on chromosome '" + chr + "'!");
 				
-				if(chr != last_chr)
-				{
-					// The previous chromosome is closed with a sentinel position above any real
-					// coordinate, pointing at the current stream offset, which lies after this
-					// line.
-					if(last_chr!="") PositionData[last_chr].Add(new Tuple<int,long>(999999999, stream.Position));
-					count = 1;
-					PositionData.Add(chr, new List<Tuple<int,long>>());
-					// The first entry of each chromosome has position 0 and points at the start of
-					// its first line, so any start on that chromosome has a lower bound.
-					PositionData[chr].Add(new Tuple<int,long>(0, last_pos));
-				}
-				// Every bin_size-th row of a chromosome records the larger of its start and end
-				// together with the offset where that row begins. With bin_size 1000, rows 1000,
-				// 2000 and so on are recorded.
-				if(count % bin_size == 0) PositionData[chr].Add(new Tuple<int,long>(max, last_pos));
+					if(chr != last_chr)
+					{
+						// The previous chromosome is closed with a sentinel position above any real
+						// coordinate, pointing at the current stream offset, which lies after this
+						// line.
+						if(last_chr!="") PositionData[last_chr].Add(new Tuple<int,long>(999999999, stream.Position));
+						count = 1;
+						PositionData.Add(chr, new List<Tuple<int,long>>());
+						// The first entry of each chromosome has position 0 and points at the start of
+						// its first line, so any start on that chromosome has a lower bound.
+						PositionData[chr].Add(new Tuple<int,long>(0, last_pos));
+					}
+					// Every bin_size-th row of a chromosome records its start together with the offset
+					// where that row begins, so no later row starts before the recorded position. With
+					// bin_size 1000, rows 1000, 2000 and so on are recorded.
+					if(count % bin_size == 0) PositionData[chr].Add(new Tuple<int,long>(start, last_pos));
 				
-				last_start = start;
-				// The offset after ReadLine is the start of the next line, which becomes that
-				// line's recorded position on the next pass.
-				last_pos = stream.Position;
-				last_chr = chr;
-				count += 1;
+					last_start = start;
+					// The offset after ReadLine is the start of the next line, which becomes that
+					// line's recorded position on the next pass.
+					last_pos = stream.Position;
+					last_chr = chr;
+					count += 1;
+				}
+				// If the file holds no data lines, last_chr is still empty and this lookup throws.
+				PositionData[last_chr].Add(new Tuple<int,long>(999999999, stream.Position));
 			}
-			// If the file holds no data lines, last_chr is still empty and this lookup throws.
-			PositionData[last_chr].Add(new Tuple<int,long>(999999999, stream.Position));
 
 			//build meta information
 			FileInfo info = new FileInfo(filename);
@@ -173,34 +176,36 @@ namespace Common
 			Timer.Start();
 			Init(filename);
 
-			FileStream stream = new FileStream(DBFileName+".cidx", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			StreamReader reader = new StreamReader(stream);
-
-			string line;
-			
-			while((line = reader.ReadLine()) != null)
+			using (FileStream stream = new FileStream(DBFileName+".cidx", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using (StreamReader reader = new StreamReader(stream))
 			{
-				if(line.Length==0)  continue; //empty
-				if(line[0] == '#') //special case
+
+				string line;
+			
+				while((line = reader.ReadLine()) != null)
 				{
-					if(line.StartsWith("#META\t"))
+					if(line.Length==0)  continue; //empty
+					if(line[0] == '#') //special case
 					{
-						string[] mline = line.Split('\t');
-						// A metadata value that contains a tab gives more than three fields and is
-						// rejected.
-						if(mline.Length != 3) throw new Exception("Malformed meta data line: '" + line + "' in index file '" + DBFileName +".cidx'");
-						MetaData[mline[1]] = mline[2];
+						if(line.StartsWith("#META\t"))
+						{
+							string[] mline = line.Split('\t');
+							// A metadata value that contains a tab gives more than three fields and is
+							// rejected.
+							if(mline.Length != 3) throw new Exception("Malformed meta data line: '" + line + "' in index file '" + DBFileName +".cidx'");
+							MetaData[mline[1]] = mline[2];
+						}
+						continue;
 					}
-					continue;
+				
+					string[] tok = line.Split('\t');
+					if(tok.Length != 3) throw new Exception("Malformed data line: '" + line + "' in index file '" + DBFileName +".cidx'");
+				
+					if(!PositionData.ContainsKey(tok[0]))
+						PositionData[tok[0]] = new List<Tuple<int,long>>();
+				
+					PositionData[tok[0]].Add(new Tuple<int,long>(Convert.ToInt32(tok[1]), Convert.ToInt64(tok[2])));
 				}
-				
-				string[] tok = line.Split('\t');
-				if(tok.Length != 3) throw new Exception("Malformed data line: '" + line + "' in index file '" + DBFileName +".cidx'");
-				
-				if(!PositionData.ContainsKey(tok[0]))
-					PositionData[tok[0]] = new List<Tuple<int,long>>();
-				
-				PositionData[tok[0]].Add(new Tuple<int,long>(Convert.ToInt32(tok[1]), Convert.ToInt64(tok[2])));
 			}
 			
 			if(MeasureTime)
@@ -260,31 +265,33 @@ namespace Common
 			chr = SanitizeChr(chr);
 			
 			Tuple<long,long> pos = FindPos(chr, start, end);
-			FileStream stream = new FileStream(DBFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			stream.Seek(pos.Item1, SeekOrigin.Begin);
-			
-			string line;
-			while((line = ReadLine(stream)) != null)
+			using (FileStream stream = new FileStream(DBFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				if(line == "" || line[0] == comment_char)
-					continue;
-				
-				string[] tok = line.Split("\t".ToCharArray(), max_col);
-				string line_chr = SanitizeChr(tok[chr_index]);
-				// Lines from other chromosomes inside the byte window are skipped but still count
-				// toward the stop check.
-				if (line_chr == chr)
+				stream.Seek(pos.Item1, SeekOrigin.Begin);
+			
+				string line;
+				while((line = ReadLine(stream)) != null)
 				{
-					int line_start = Convert.ToInt32(tok[start_index]);
-					int line_end = Convert.ToInt32(tok[end_index]);
-					if(RangeOverlap(line_start, line_end, start, end))
-						Result.Add(line);
-				}
+					if(line == "" || line[0] == comment_char)
+						continue;
 				
-				// The check runs after the line is read, so the line that starts at pos.Item2 or
-				// crosses it is still examined.
-				if(stream.Position > pos.Item2)
-					break;
+					string[] tok = line.Split("\t".ToCharArray(), max_col);
+					string line_chr = SanitizeChr(tok[chr_index]);
+					// Lines from other chromosomes inside the byte window are skipped but still count
+					// toward the stop check.
+					if (line_chr == chr)
+					{
+						int line_start = Convert.ToInt32(tok[start_index]);
+						int line_end = Convert.ToInt32(tok[end_index]);
+						if(RangeOverlap(line_start, line_end, start, end))
+							Result.Add(line);
+					}
+				
+					// The check runs after the line is read, so the line that starts at pos.Item2 or
+					// crosses it is still examined.
+					if(stream.Position > pos.Item2)
+						break;
+				}
 			}
 			if(MeasureTime)
 			{

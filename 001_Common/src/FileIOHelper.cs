@@ -88,10 +88,11 @@ namespace Common
             process.StartInfo                  = startInfo;
             process.Start();
 
-            // Reading all of stdout before stderr can deadlock if the child fills the stderr pipe
-            // while this side waits on stdout.
+            // stderr is read in the background while stdout is read, so a child that fills the
+            // stderr pipe before closing stdout does not block.
+            var stderr_task = process.StandardError.ReadToEndAsync();
             stdout = process.StandardOutput.ReadToEnd();
-            stderr = process.StandardError.ReadToEnd();
+            stderr = stderr_task.Result;
 
             process.WaitForExit();
             exit_code = process.ExitCode;

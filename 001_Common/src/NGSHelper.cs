@@ -440,7 +440,12 @@ namespace Common
 				{
 					return null;
 				}
-				return (this.qual[this.GetSeqPosition(chr, pos)] - 33);
+				int seq_pos = GetSeqPosition(chr, pos);
+				if (seq_pos == -1)
+				{
+					return null;
+				}
+				return (this.qual[seq_pos] - 33);
 			}
 
 			/// <summary>

@@ -51,7 +51,7 @@ namespace Common
             }
             else
             {
-                input_stream = new FileStream(filename, FileMode.Open);
+                input_stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
             }
 
             Clear();
@@ -642,19 +642,19 @@ namespace Common
             switch (op)
             {
                 case FloatFilterOperation.EQUAL:
-                    Data.RemoveAll(x => !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) != num);
+                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) != num);
                     break;
                 case FloatFilterOperation.GREATER:
-                    Data.RemoveAll(x => !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) <= num);
+                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) <= num);
                     break;
                 case FloatFilterOperation.GREATER_EQUAL:
-                    Data.RemoveAll(x => !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) < num);
+                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) < num);
                     break;
                 case FloatFilterOperation.LESS:
-                    Data.RemoveAll(x => !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) >= num);
+                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) >= num);
                     break;
                 case FloatFilterOperation.LESS_EQUAL:
-                    Data.RemoveAll(x => !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) > num);
+                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) > num);
                     break;
                 default:
                     throw new ArgumentException("Unknown float filter operation '" + op.ToString() + "'.");

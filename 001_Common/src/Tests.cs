@@ -76,6 +76,7 @@ namespace Common
 				}
 				if (index >= ex_lines.Count)
 				{
+					reader.Close();
 					throw new Exception("Found " + (index + 1) + " or more lines instead of  expected " + ex_lines.Count + " lines in " + current_file + "!");
 				}
 				if (line != ex_lines[index])
@@ -85,6 +86,7 @@ namespace Common
 					error += "\nCurrent file : " + current_file;
 					error += "\nExpected line: " + ex_lines[index];
 					error += "\nCurrent line : " + line;
+					reader.Close();
 					throw new Exception(error);
 				}
 				++index;

@@ -339,8 +339,9 @@ namespace Common
 
             if (parameter.type != Parameter.Type.FLAG)
             {
-               // parameter needs an argument
-               if (i+1 >= args.Count || (args[i+1] != "-" && args[i+1][0] == '-'))
+               // parameter needs an argument; a negative number is an argument, not a parameter
+               double number;
+               if (i+1 >= args.Count || (args[i+1] != "-" && args[i+1][0] == '-' && !double.TryParse(args[i+1], out number)))
                {
                   throw new ToolBaseException("Parameter '" + name + "' given without argument.");
                }

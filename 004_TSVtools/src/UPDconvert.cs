@@ -27,7 +27,7 @@ namespace TSVtools
 			// Parse genotypes
 			Console.WriteLine("Parsing genotype file");
 			List<string[]> output1 = new List<string[]>();
-			using (FileStream file = new FileStream(parsed["geno"], FileMode.Open))
+			using (FileStream file = new FileStream(parsed["geno"], FileMode.Open, FileAccess.Read))
 			using (StreamReader reader = new StreamReader(file))
 			{
 				string fa = parsed["father"];
@@ -104,7 +104,7 @@ namespace TSVtools
 			// Parse annotation
 			Console.WriteLine("Parsing annotation file");
 			Dictionary<string, string[]> positions = new Dictionary<string, string[]>();
-			using (FileStream file = new FileStream(parsed["anno"], FileMode.Open))
+			using (FileStream file = new FileStream(parsed["anno"], FileMode.Open, FileAccess.Read))
 			using (StreamReader reader = new StreamReader(file))
 			{
 				string line;
