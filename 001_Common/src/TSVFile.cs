@@ -448,7 +448,7 @@ namespace Common
                 // first.
                 if (IsNumeric(col))
                 {
-                    Data = new List<List<string>>(Data.OrderBy(row => row[col] == "n/a" ? double.NaN : Convert.ToDouble(row[col])));
+                    Data = new List<List<string>>(Data.OrderBy(row => ToDouble(row[col])));
                 }
                 else
                 {
@@ -555,6 +555,14 @@ namespace Common
             return true;
         }
 
+        /// <summary>
+        /// The value of a numeric cell; "n/a", which IsNumeric accepts, is NaN.
+        /// </summary>
+        private static double ToDouble(string value)
+        {
+            return value == "n/a" ? double.NaN : Convert.ToDouble(value);
+        }
+
         public void CheckColumn(int col)
         {
             if (col < 0 || col >= ColumnCount())
@@ -642,19 +650,19 @@ namespace Common
             switch (op)
             {
                 case FloatFilterOperation.EQUAL:
-                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) != num);
+                    Data.RemoveAll(x => !double.IsNaN(ToDouble(x[column])) && ToDouble(x[column]) != num);
                     break;
                 case FloatFilterOperation.GREATER:
-                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) <= num);
+                    Data.RemoveAll(x => !double.IsNaN(ToDouble(x[column])) && ToDouble(x[column]) <= num);
                     break;
                 case FloatFilterOperation.GREATER_EQUAL:
-                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) < num);
+                    Data.RemoveAll(x => !double.IsNaN(ToDouble(x[column])) && ToDouble(x[column]) < num);
                     break;
                 case FloatFilterOperation.LESS:
-                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) >= num);
+                    Data.RemoveAll(x => !double.IsNaN(ToDouble(x[column])) && ToDouble(x[column]) >= num);
                     break;
                 case FloatFilterOperation.LESS_EQUAL:
-                    Data.RemoveAll(x => x[column] != "n/a" && !double.IsNaN(Convert.ToDouble(x[column])) && Convert.ToDouble(x[column]) > num);
+                    Data.RemoveAll(x => !double.IsNaN(ToDouble(x[column])) && ToDouble(x[column]) > num);
                     break;
                 default:
                     throw new ArgumentException("Unknown float filter operation '" + op.ToString() + "'.");
