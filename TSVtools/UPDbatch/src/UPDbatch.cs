@@ -43,13 +43,13 @@ namespace TSVtools
 
 			// Validate pedigree file
 			Console.WriteLine("Validating pedigree file.");
-			int out_child = ped.GetColumnIndex("child", true);
-			int out_father = ped.GetColumnIndex("father", true);
-			int out_mother = ped.GetColumnIndex("mother", true);
+			int child_col = ped.GetColumnIndex("child", true);
+			int father_col = ped.GetColumnIndex("father", true);
+			int mother_col = ped.GetColumnIndex("mother", true);
 			// Sorting by child, father and mother puts identical trios next to each other. The
 			// duplicate check below only compares each row with the previous one, so it depends on
 			// this order.
-			ped.Sort(new List<int>() { out_child, out_father, out_mother });
+			ped.Sort(new List<int>() { child_col, father_col, mother_col });
 
 			// Every row is validated before any folder is created or any tool is run. A bad row
 			// therefore aborts the run before anything is written.
@@ -57,7 +57,7 @@ namespace TSVtools
 			{
 				List<string> row = ped.Data[i];
 				// Check for illegal chars in out folder
-				string outfolder = parsed["out"] + "/" + row[out_child] + "_" + row[out_father] + "_" + row[out_mother];
+				string outfolder = parsed["out"] + "/" + row[child_col] + "_" + row[father_col] + "_" + row[mother_col];
 				// The whole path including the out prefix is checked here. The trio names are
 				// checked separately below against the stricter file name rules.
 				char[] chars = Path.GetInvalidPathChars();
@@ -70,8 +70,8 @@ namespace TSVtools
 				chars = Path.GetInvalidFileNameChars();
 				foreach (char c in chars)
 				{
-					if (row[out_child].Contains(c) || row[out_father].Contains(c) || row[out_mother].Contains(c))
-						throw new ArgumentException("Illegal char '" + c + "' in trio '" + row[out_child] + " " + row[out_father] + " " + row[out_mother] + "'. Aborting!");
+					if (row[child_col].Contains(c) || row[father_col].Contains(c) || row[mother_col].Contains(c))
+						throw new ArgumentException("Illegal char '" + c + "' in trio '" + row[child_col] + " " + row[father_col] + " " + row[mother_col] + "'. Aborting!");
 				}
 
 				// Check for output folder
@@ -84,8 +84,8 @@ namespace TSVtools
 					List<string> previous = ped.Data[i - 1];
 					// Only adjacent rows are compared, which finds every duplicate only because of
 					// the sort above.
-					if (row[out_child] == previous[out_child] && row[out_father] == previous[out_father] && row[out_mother] == previous[out_mother])
-						throw new ArgumentException("Duplicate entry " + row[out_child] + "_" + row[out_father] + "_" + row[out_mother] + ". Aborting!");
+					if (row[child_col] == previous[child_col] && row[father_col] == previous[father_col] && row[mother_col] == previous[mother_col])
+						throw new ArgumentException("Duplicate entry " + row[child_col] + "_" + row[father_col] + "_" + row[mother_col] + ". Aborting!");
 				}
 			}
 			Console.WriteLine("Finished.");
@@ -95,9 +95,9 @@ namespace TSVtools
 			{
 				List<string> row = ped.Data[i];
 				Console.WriteLine();
-				Console.WriteLine("Trio " + row[out_child] + ", " + row[out_father] + ", " + row[out_mother]);
-				string datadir = parsed["out"] + "/" + row[out_child] + "_" + row[out_father] + "_" + row[out_mother];
-				string log = datadir + "/" + row[out_child] + "_" + row[out_father] + "_" + row[out_mother] + ".log";
+				Console.WriteLine("Trio " + row[child_col] + ", " + row[father_col] + ", " + row[mother_col]);
+				string datadir = parsed["out"] + "/" + row[child_col] + "_" + row[father_col] + "_" + row[mother_col];
+				string log = datadir + "/" + row[child_col] + "_" + row[father_col] + "_" + row[mother_col] + ".log";
 
 				// Create folder
 				Console.WriteLine("  Creating folder '" + datadir + "'");
@@ -129,7 +129,7 @@ namespace TSVtools
 				}
 
 				// Compose arguments
-				args = "-geno " + QuoteArgument(parsed["geno"]) + " -anno " + QuoteArgument(parsed["anno"]) + " -out " + QuoteArgument(datadir + "/" + row[out_child] + "_conv.tsv") + " -father " + QuoteArgument(row[out_father]) + " -mother " + QuoteArgument(row[out_mother]) + " -child " + QuoteArgument(row[out_child]);
+				args = "-geno " + QuoteArgument(parsed["geno"]) + " -anno " + QuoteArgument(parsed["anno"]) + " -out " + QuoteArgument(datadir + "/" + row[child_col] + "_conv.tsv") + " -father " + QuoteArgument(row[father_col]) + " -mother " + QuoteArgument(row[mother_col]) + " -child " + QuoteArgument(row[child_col]);
 
 				// Execute
 				FileIOHelper.Execute(cmd, args, ref stdout_string, ref stderr_string);
@@ -159,7 +159,7 @@ namespace TSVtools
 				}
 
 				// Compose arguments
-				args = "-in " + QuoteArgument(datadir + "/" + row[out_child] + "_conv.tsv") + " -out " + QuoteArgument(datadir + "/" + row[out_child] + "_upd.tsv") +
+				args = "-in " + QuoteArgument(datadir + "/" + row[child_col] + "_conv.tsv") + " -out " + QuoteArgument(datadir + "/" + row[child_col] + "_upd.tsv") +
 					" -min_mes " + parsed["min_mes"] + " -window_size " + parsed["window_size"] +
 					" -min_mes_fraction " + parsed["min_mes_fraction"] + " -min_hetero " + parsed["min_hetero"] +
 					" -min_iso " + parsed["min_iso"] + " -min_mes_paternal " + parsed["min_mes_paternal"] +
@@ -179,7 +179,7 @@ namespace TSVtools
 				Log(log_temp, log);
 
 				// Output status
-				Console.WriteLine("Finished trio " + row[out_child] + ", " + row[out_father] + ", " + row[out_mother]);
+				Console.WriteLine("Finished trio " + row[child_col] + ", " + row[father_col] + ", " + row[mother_col]);
 			}
 		}
 
