@@ -26,7 +26,7 @@ namespace TSVtools
 		{
 			// Parse genotypes
 			Console.WriteLine("Parsing genotype file");
-			List<string[]> output1 = new List<string[]>();
+			List<string[]> genotypes = new List<string[]>();
 			using (FileStream file = new FileStream(parsed["geno"], FileMode.Open, FileAccess.Read))
 			using (StreamReader reader = new StreamReader(file))
 			{
@@ -91,7 +91,7 @@ namespace TSVtools
 					
 					// Every data row must have at least as many columns as the highest sample
 					// index, or indexing throws.
-					output1.Add ( new string[] {
+					genotypes.Add ( new string[] {
 					              row[0],				// Position
 					              row[index_fa],		// Father
 					              row[index_mo],		// Mother
@@ -99,7 +99,7 @@ namespace TSVtools
 					});
 				}
 			}
-			Console.WriteLine("  Parsed " + output1.Count + " genotypes");
+			Console.WriteLine("  Parsed " + genotypes.Count + " genotypes");
 			
 			// Parse annotation
 			Console.WriteLine("Parsing annotation file");
@@ -114,11 +114,11 @@ namespace TSVtools
 					{
 						// Only the first 70 characters are split, so fields 0, 2 and 3 must fall
 						// within them; a line shorter than 70 characters throws here.
-						string[] a = line.Substring(0,70).Replace("\"","").Split(',');
+						string[] fields = line.Substring(0,70).Replace("\"","").Split(',');
 						// Entries whose chromosome is "---" have no position and are dropped; a
 						// repeated probe ID throws from Add.
-						if (a[2] != "---")
-							positions.Add(a[0], new string[] {a[2], a[3]});
+						if (fields[2] != "---")
+							positions.Add(fields[0], new string[] {fields[2], fields[3]});
 					}
 				}
 			}
@@ -129,16 +129,16 @@ namespace TSVtools
 			using (Stream output = new FileStream(parsed["out"], FileMode.Create))
 			using (StreamWriter writer = new StreamWriter(output))
 			{
-				foreach (string[] ar in output1)
+				foreach (string[] genotype in genotypes)
 				{
 					// Genotype rows whose first column has no annotation entry are left out of the
 					// output, so output order follows the genotype file.
-					if (positions.ContainsKey(ar[0]))
+					if (positions.ContainsKey(genotype[0]))
 					{
-						string[] ar2 = positions[ar[0]];
+						string[] position = positions[genotype[0]];
 						// The output columns are "chr" plus chromosome, position, then father,
 						// mother and child genotypes, for example "chr1\t12345\tAA\tAB\tBB".
-						writer.WriteLine(string.Format("chr{0}\t{1}\t{2}\t{3}\t{4}", ar2[0], ar2[1], ar[1], ar[2], ar[3])); 
+						writer.WriteLine(string.Format("chr{0}\t{1}\t{2}\t{3}\t{4}", position[0], position[1], genotype[1], genotype[2], genotype[3])); 
 					}
 				}
 			}
