@@ -51,10 +51,10 @@ namespace Common
             if (schema != null && schema != "")
             {
                document.Schemas.Add(null, schema);
-               var dummy = new Dummy();
+               var handler = new ValidationHandler();
                // The callback throws on the first validation problem, so the catch below reports
                // it.
-               document.Validate(dummy.CallBack);
+               document.Validate(handler.CallBack);
             }
          }
          catch (Exception e)
@@ -114,7 +114,7 @@ namespace Common
          return fi.Name;
       }
 
-      private class Dummy
+      private class ValidationHandler
       {
          public void CallBack(object sender, ValidationEventArgs e)
          {
