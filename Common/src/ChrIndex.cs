@@ -40,14 +40,14 @@ namespace Common
 
 					if(line.StartsWith("#META\tdb_size\t"))
 					{
-						string int_db_size = line.Split('\t').ElementAt(2);
-						if(int_db_size != db_info.Length.ToString())
+						string index_db_size = line.Split('\t').ElementAt(2);
+						if(index_db_size != db_info.Length.ToString())
 							return false;
 					}
 					if(line.StartsWith("#META\tdb_last_mod\t"))
 					{
-						string int_db_last_mod = line.Split('\t').ElementAt(2);
-						if(int_db_last_mod != db_info.LastWriteTime.ToString())
+						string index_db_last_mod = line.Split('\t').ElementAt(2);
+						if(index_db_last_mod != db_info.LastWriteTime.ToString())
 							return false;
 					}
 				}
