@@ -44,7 +44,7 @@ namespace Common
 			pileup.pos = Convert.ToInt32(parts[1]);
 			string bases = parts[4];
 			string base_call_quality = parts[5];
-			char ref_base_bw = parts[2].ToUpper().ElementAt(0);
+			char ref_base_fw = parts[2].ToUpper().ElementAt(0);
             char ref_base_rc = parts[2].ToLower().ElementAt(0);
 
 			//replace reference markers and remove read start/end markers
@@ -54,7 +54,7 @@ namespace Common
 				char base_char = bases[bases_index];
 				if (base_char == '.')
 				{
-					clean_bases += ref_base_bw;
+					clean_bases += ref_base_fw;
 				}
 				else if (base_char == ',')
 				{
