@@ -384,13 +384,11 @@ namespace Common
 				}
 				while (iterate) //iterate over read and count repeats
 				{
-					string copy = seq;
-					for (int i = 0; i < copy.Length; ++seq_pos, ++i)
+					for (int i = 0; i < seq.Length; ++seq_pos, ++i)
 					{
-						char? actual_base = copy[i];
 						if (seq_pos < this.seq.Length)
 						{
-							if (actual_base == this.seq[seq_pos])
+							if (seq[i] == this.seq[seq_pos])
 							{
 								continue;
 							}

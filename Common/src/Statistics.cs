@@ -36,9 +36,8 @@ namespace Common
       public static double Stdev(List<double> values, double mean)
       {
          double ret = 0;
-         foreach (double d in values)
+         foreach (double number in values)
          {
-            double number = (double)d;
             ret += (number - mean) * (number - mean);
          }
          // Population standard deviation, dividing by n rather than n-1; an empty list gives NaN.

@@ -727,8 +727,7 @@ namespace Common
             {
                 try
                 {
-                    int column = Convert.ToInt32(col) - 1;
-                    return column;
+                    return Convert.ToInt32(col) - 1;
                 }
                 catch (FormatException)
                 {
@@ -774,8 +773,7 @@ namespace Common
             {
                 try
                 {
-                    int column = Convert.ToInt32(col) - 1;
-                    cols.Add(column);
+                    cols.Add(Convert.ToInt32(col) - 1);
                 }
                 catch (FormatException)
                 {

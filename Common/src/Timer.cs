@@ -31,9 +31,7 @@ namespace Common
 		/// </summary>
 		public TimeSpan Elapsed()
 		{
-			DateTime now = DateTime.Now;
-			TimeSpan elapsed = now - StartTime;
-			return elapsed;
+			return DateTime.Now - StartTime;
 		}
 		
 		/// <summary>

@@ -503,7 +503,7 @@ namespace Common
             case Parameter.Type.INFILELIST:
                if (parameter.optional)
                {
-                  file.WriteLine(string.Format("      <Optional />", parameter.default_value));
+                  file.WriteLine("      <Optional />");
                }
                break;
             case Parameter.Type.ENUM:

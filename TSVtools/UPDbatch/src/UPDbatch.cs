@@ -202,8 +202,7 @@ namespace TSVtools
 		{
 			// The local time is used, formatted with the current culture's default DateTime
 			// format.
-			DateTime now = System.DateTime.Now;
-			string time = "" + now + "\t";
+			string time = DateTime.Now + "\t";
 			// The timestamp is prefixed to every line, not just the first. Only
 			// Environment.NewLine sequences count as line breaks, so lone "\n" breaks from tool
 			// output on Windows keep no prefix.
